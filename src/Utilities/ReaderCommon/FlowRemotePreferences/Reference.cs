@@ -100,6 +100,7 @@ namespace ReaderUtils.FlowRemotePreferences {
         public RemotePreferencesClient() {
         }
         
+#if NETFRAMEWORK
         public RemotePreferencesClient(string endpointConfigurationName) : 
                 base(endpointConfigurationName) {
         }
@@ -112,6 +113,7 @@ namespace ReaderUtils.FlowRemotePreferences {
                 base(endpointConfigurationName, remoteAddress) {
         }
         
+#endif
         public RemotePreferencesClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(binding, remoteAddress) {
         }
