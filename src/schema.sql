@@ -1,0 +1,30 @@
+-- Tables that ReaderUtils reads and writes.
+
+CREATE TABLE IF NOT EXISTS smc_preferences (
+    KeyName VARCHAR(255) NOT NULL PRIMARY KEY,
+    KeyValue TEXT NULL
+);
+
+CREATE TABLE IF NOT EXISTS utility_status (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    Module VARCHAR(255) NULL,
+    UtilityName VARCHAR(255) NULL,
+    Status CHAR(1) NULL,
+    StatusDetail TEXT NULL,
+    StatusTime TIMESTAMP NOT NULL DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
+    NextRunTime DATETIME NULL,
+    Version VARCHAR(50) NULL,
+    SystemIP VARCHAR(50) NULL,
+    SystemName VARCHAR(255) NULL
+);
+
+CREATE TABLE IF NOT EXISTS data_source (
+    ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    data_type VARCHAR(50) NOT NULL,
+    name VARCHAR(255) NULL,
+    short_name VARCHAR(100) NULL,
+    app_guid VARCHAR(50) NULL,
+    app_name VARCHAR(255) NULL,
+    url VARCHAR(1024) NULL,
+    customID VARCHAR(255) NULL
+);
