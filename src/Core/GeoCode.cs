@@ -9,8 +9,8 @@ using Newtonsoft.Json.Linq;
 
 namespace ReaderUtils {
     public class GeoCode {
-        private static readonly string GoogleGeoURL = "https://maps.googleapis.com/maps/api/geocode/json?address={0}&sensor=false";
-        private static readonly string GoogleGeoReverseURL = "https://maps.googleapis.com/maps/api/geocode/json?latlng={0},{1}&sensor=false";
+        public static string GoogleGeoURL = "https://maps.googleapis.com/maps/api/geocode/json?address={0}&sensor=false";
+        public static string GoogleGeoReverseURL = "https://maps.googleapis.com/maps/api/geocode/json?latlng={0},{1}&sensor=false";
 
         public static async Task<List<GeoCode>> Search(string text) {
             List<GeoCode> result = new List<GeoCode>();
