@@ -29,9 +29,9 @@ namespace ReaderUtils.Tests {
                 "ROUND(TIMESTAMPDIFF(SECOND, NOW(), NextRunTime) / 60)) SEPARATOR ';') FROM utility_status WHERE Module = @p0", module));
         }
 
-        static string Identity(string status, string detail, int nextRunMinutes) {
+        static string Identity(string status, string detail, int nextRunMinutes, string systemName = null) {
             return string.Join("|", ReaderHelper.AppName, status, detail, ReaderHelper.AppVersion, ReaderHelper.GetMyIPaddress(),
-                Environment.MachineName, nextRunMinutes);
+                systemName ?? Environment.MachineName, nextRunMinutes);
         }
 
         [Fact]
@@ -57,9 +57,10 @@ namespace ReaderUtils.Tests {
             Assert.Equal(Identity("G", "first", 5), StatusRow(module));
 
             Scalar("INSERT INTO utility_status (Module, UtilityName) VALUES (@p0, @p1)", module, ReaderHelper.AppName);
-            var again = new AgentStatus(Parts.Server, (int)Parts.Port, Parts.Database, Parts.UserID, Parts.Password) { ModuleName = module };
+            var again = new AgentStatus(Parts.Server, (int)Parts.Port, Parts.Database, Parts.UserID, Parts.Password) {
+                ModuleName = module, SystemName = "relay-host" };
             Assert.True(again.HeartBeat(false, "second", 10), again.errMsg);
-            Assert.Equal(Identity("R", "second", 10), StatusRow(module));
+            Assert.Equal(Identity("R", "second", 10, "relay-host"), StatusRow(module));
 
             var none = new AgentStatus();
             Assert.False(none.HeartBeat(true, "x", 1));

@@ -170,7 +170,7 @@ namespace ReaderUtils
                         m_dbCommand.Parameters.AddWithValue("status", status);
                         m_dbCommand.Parameters.AddWithValue("ver", Version);
                         m_dbCommand.Parameters.AddWithValue("sysIP", IpAddress);
-                        m_dbCommand.Parameters.AddWithValue("sysName", Environment.MachineName);
+                        m_dbCommand.Parameters.AddWithValue("sysName", SystemName);
                         m_dbCommand.Parameters.AddWithValue("id", useid);
                         m_dbCommand.ExecuteNonQuery();
                     }
@@ -189,7 +189,7 @@ namespace ReaderUtils
                         m_dbCommand.Parameters.AddWithValue("statusDetail", message);
                         m_dbCommand.Parameters.AddWithValue("ver", Version);
                         m_dbCommand.Parameters.AddWithValue("sysIP", IpAddress);
-                        m_dbCommand.Parameters.AddWithValue("sysName", Environment.MachineName);
+                        m_dbCommand.Parameters.AddWithValue("sysName", SystemName);
                         m_dbCommand.ExecuteNonQuery();
                     }
                 }
