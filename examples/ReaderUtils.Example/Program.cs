@@ -14,10 +14,10 @@ namespace ReaderUtils.Example {
 
         public static void Main(string[] args) {
             // READERUTILS_STANDIN (say http://127.0.0.1:5080) points GeoCode at the stand-in server instead of Google.
-            string standIn = Environment.GetEnvironmentVariable("READERUTILS_STANDIN");
+            string standIn = Environment.GetEnvironmentVariable("READERUTILS_STANDIN")?.TrimEnd('/');
             if (!string.IsNullOrEmpty(standIn)) {
-                GeoCode.GoogleGeoURL = GeoCode.GoogleGeoURL.Replace("https://maps.googleapis.com", standIn.TrimEnd('/'));
-                GeoCode.GoogleGeoReverseURL = GeoCode.GoogleGeoReverseURL.Replace("https://maps.googleapis.com", standIn.TrimEnd('/'));
+                GeoCode.GoogleGeoURL = GeoCode.GoogleGeoURL.Replace("https://maps.googleapis.com", standIn);
+                GeoCode.GoogleGeoReverseURL = GeoCode.GoogleGeoReverseURL.Replace("https://maps.googleapis.com", standIn);
             }
             string connectionString = Environment.GetEnvironmentVariable("READERUTILS_DB")
                 ?? "server=127.0.0.1;port=3306;database=readerutils_test;user id=readerutils;password=readerutils";
