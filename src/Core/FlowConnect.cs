@@ -21,7 +21,7 @@ namespace ReaderUtils {
                 if (!FlowServer.StartsWith("http://") && !FlowServer.StartsWith("https://")) {
                     uri = string.Format("http://{0}", uri);
                 }
-                bool isHttps = IsHttps(uri);
+                bool isHttps = uri.StartsWith("https://") || IsHttps(uri);
                 if (isHttps) { uri = uri.Replace("http://", "https://"); }
                 var remoteLocation = new EndpointAddress(uri + "/FlowCode/Preferences/RemotePreferences.svc");
                 if (remoteLocation != null) {

@@ -52,6 +52,10 @@ namespace ReaderUtils.Tests {
             var down = new FlowConnect("http://127.0.0.1:" + StandInServer.FreePort() + "/");
             Assert.Empty(down.GetPreferences());
             Assert.NotNull(down.GetPreferencesException);
+
+            var secure = new FlowConnect("https://127.0.0.1:" + StandInServer.FreePort());
+            secure.GetPreferences();
+            Assert.IsAssignableFrom<System.ServiceModel.CommunicationException>(secure.GetPreferencesException);
         }
 
         [Fact]
