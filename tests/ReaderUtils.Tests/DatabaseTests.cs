@@ -1,4 +1,7 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using MySql.Data.MySqlClient;
 using Xunit;
 
@@ -65,6 +68,21 @@ namespace ReaderUtils.Tests {
             var none = new AgentStatus();
             Assert.False(none.HeartBeat(true, "x", 1));
             Assert.Equal("Database not setup", none.errMsg);
+
+            // The database goes away after the agent has connected once.
+            var relay = new TcpListener(IPAddress.Loopback, 0);
+            relay.Start();
+            _ = Task.Run(async () => {
+                using (var client = await relay.AcceptTcpClientAsync())
+                using (var database = new TcpClient(Parts.Server, (int)Parts.Port)) {
+                    await Task.WhenAny(client.GetStream().CopyToAsync(database.GetStream()), database.GetStream().CopyToAsync(client.GetStream()));
+                }
+            });
+            var lost = new AgentStatus(new MySqlConnectionStringBuilder(ConnectionString) {
+                Server = "127.0.0.1", Port = (uint)((IPEndPoint)relay.LocalEndpoint).Port, Pooling = false }.ConnectionString);
+            relay.Stop();
+            Assert.False(lost.HeartBeat(true, "x", 1));
+            Assert.StartsWith("Error connecting to the database", lost.errMsg);
         }
 
         [Fact]

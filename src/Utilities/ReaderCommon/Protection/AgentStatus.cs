@@ -193,6 +193,10 @@ namespace ReaderUtils
                         m_dbCommand.ExecuteNonQuery();
                     }
                 }
+                else
+                {
+                    return false;
+                }
             }
             catch (Exception ex)
             {
