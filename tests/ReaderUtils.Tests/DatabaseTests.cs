@@ -107,7 +107,7 @@ namespace ReaderUtils.Tests {
 
         [Fact]
         public void GetSourceIdFindsOrRegistersSource() {
-            Scalar("DELETE FROM data_source WHERE customID LIKE 'test-%'");
+            Scalar("DELETE FROM data_source WHERE customID LIKE 'test-%' OR short_name LIKE 'test-%'");
             var tracking = new SourceTracking(Helper());
             int id = tracking.GetSourceId("NOAA", "noaa", SourceTracking.SourceType.Weather, "http://noaa.example", "test-1");
             Assert.True(tracking.IsNew);
@@ -118,6 +118,9 @@ namespace ReaderUtils.Tests {
             Assert.Equal(id, fromConn.GetSourceId("NOAA", "noaa", SourceTracking.SourceType.Weather, "http://noaa.example", "test-1"));
             Assert.False(fromConn.IsNew);
             Assert.NotEqual(id, fromConn.GetSourceId("NOAA", "noaa", SourceTracking.SourceType.Weather, "http://noaa.example", "test-2"));
+            Assert.True(fromConn.IsNew);
+            int noaa = fromConn.GetSourceId("NOAA", "test-noaa", SourceTracking.SourceType.Weather);
+            Assert.NotEqual(noaa, fromConn.GetSourceId("Environment Canada", "test-ec", SourceTracking.SourceType.Weather));
             Assert.True(fromConn.IsNew);
 
             Assert.Throws<Exception>(() => new SourceTracking(Helper(ClosedPort)).GetSourceId("NOAA", "noaa", SourceTracking.SourceType.Weather));

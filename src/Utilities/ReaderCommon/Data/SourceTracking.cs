@@ -101,7 +101,7 @@ namespace ReaderUtils
             }
 
             int resultId = 0;
-            string cmd = "SELECT `ID` FROM `data_source` WHERE `app_guid`=@appGuid AND `data_type`=@dataType {0};";
+            string cmd = "SELECT `ID` FROM `data_source` WHERE `app_guid`=@appGuid AND `data_type`=@dataType AND `short_name`=@shortName {0};";
             string custCmd = string.IsNullOrEmpty(customId) ? "" : " AND `customID`=@customId";
             string insertCmd = "INSERT INTO `data_source` (`data_type`,`name`,`short_name`,`app_guid`,`app_name`,`url`,`customID`) VALUES (@dataType, @sourceName, @shortName, @appGuid, @appName, @url, @customId);";
             using (var cmdSel = new MySqlCommand(string.Format(cmd, custCmd), db.GetConnection(true)))
@@ -109,6 +109,7 @@ namespace ReaderUtils
                 cmdSel.Parameters.AddWithValue("appGuid", appGuid);
                 cmdSel.Parameters.AddWithValue("dataType", sType.ToString());
                 cmdSel.Parameters.AddWithValue("customId", customId);
+                cmdSel.Parameters.AddWithValue("shortName", sourceNameAbbreviation);
                 var resId = cmdSel.ExecuteScalar();
                 if (resId == null || resId == DBNull.Value)
                 {
@@ -116,7 +117,6 @@ namespace ReaderUtils
                     isNewId = true;
                     cmdSel.CommandText = insertCmd;
                     cmdSel.Parameters.AddWithValue("sourceName", sourceName);
-                    cmdSel.Parameters.AddWithValue("shortName", sourceNameAbbreviation);
                     cmdSel.Parameters.AddWithValue("appName", appName);
                     cmdSel.Parameters.AddWithValue("url", url);
                     cmdSel.ExecuteNonQuery();
