@@ -25,17 +25,17 @@ namespace ReaderUtils {
                 if (isHttps) { uri = uri.Replace("http://", "https://"); }
                 var remoteLocation = new EndpointAddress(uri + "/FlowCode/Preferences/RemotePreferences.svc");
                 if (remoteLocation != null) {
-                    var srvc = new BasicHttpBinding();
-                    if (srvc != null) {
-                        srvc.CloseTimeout = new TimeSpan(0, 0, 30);
-                        srvc.OpenTimeout = new TimeSpan(0, 0, 30);
-                        srvc.ReceiveTimeout = new TimeSpan(0, 0, 30);
-                        srvc.SendTimeout = new TimeSpan(0, 0, 30);
-                        srvc.Security.Mode = BasicHttpSecurityMode.None;
+                    var binding = new BasicHttpBinding();
+                    if (binding != null) {
+                        binding.CloseTimeout = new TimeSpan(0, 0, 30);
+                        binding.OpenTimeout = new TimeSpan(0, 0, 30);
+                        binding.ReceiveTimeout = new TimeSpan(0, 0, 30);
+                        binding.SendTimeout = new TimeSpan(0, 0, 30);
+                        binding.Security.Mode = BasicHttpSecurityMode.None;
                         if (isHttps) {
-                            srvc.Security.Mode = BasicHttpSecurityMode.Transport;
+                            binding.Security.Mode = BasicHttpSecurityMode.Transport;
                         }
-                        var client = new FlowRemotePreferences.RemotePreferencesClient(srvc, remoteLocation);
+                        var client = new FlowRemotePreferences.RemotePreferencesClient(binding, remoteLocation);
                         if (client != null) {
                             result = client.GetPreferenceKeys().Select(x => new FlowPreferenceItem(x.KeyGroupName, x.KeyName, x.KeyValue)).ToList();
                         }
