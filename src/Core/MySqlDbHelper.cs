@@ -29,7 +29,7 @@ namespace ReaderUtils {
             MySQLPort = port;
             MySQLDbName = dbName;
             string connString = string.Format("data source={0};user id={1};password={2};database={3};port={4};Connect Timeout=30;",
-               new object[] { this.MySQLServer, this.MySQLUserid, this.MySQLPassword, this.MySQLDbName, this.MySQLPort });
+               this.MySQLServer, this.MySQLUserid, this.MySQLPassword, this.MySQLDbName, this.MySQLPort);
             conn = new MySqlConnection(connString);
         }
 
@@ -89,9 +89,9 @@ namespace ReaderUtils {
         public string GetConfigValue(string keyName, string defaultValue) {
             string retval = defaultValue;
             if (Connect()) {
-                using (var jobCmd = new MySqlCommand(configKeySql, GetConnection())) {
-                    jobCmd.Parameters.AddWithValue("keyName", keyName);
-                    var qVal = jobCmd.ExecuteScalar();
+                using (var configCmd = new MySqlCommand(configKeySql, GetConnection())) {
+                    configCmd.Parameters.AddWithValue("keyName", keyName);
+                    var qVal = configCmd.ExecuteScalar();
                     if (qVal != null) {
                         retval = Convert.ToString(qVal);
                     }
