@@ -98,8 +98,8 @@ namespace ReaderUtils {
                                         "VALUES (@module, @utilityName, @status, @statusDetail, @ver, @sysIP, @sysName, CURRENT_TIMESTAMP+INTERVAL {0} SECOND);", GetCurrentInterval());
                                 }
                                 else {
-                                    cmd.CommandText = string.Format("INSERT INTO utility_status (`Module`, `UtilityName`, `Status`, `StatusDetail`, `Version`, `SystemIP`, `SystemName`)" +
-                                        "                VALUES (@module, @utilityName, @status, @statusDetail, @ver, @sysIP, @sysName);");
+                                    cmd.CommandText = "INSERT INTO utility_status (`Module`, `UtilityName`, `Status`, `StatusDetail`, `Version`, `SystemIP`, `SystemName`)" +
+                                        "                VALUES (@module, @utilityName, @status, @statusDetail, @ver, @sysIP, @sysName);";
                                 }
                             }
                         }
